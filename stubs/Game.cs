@@ -13,7 +13,7 @@ public class RunManager : MonoBehaviour
     public enum ChangeLevelType { RunLevel }
 
     public static RunManager instance;
-    public string[] levels = { "Level - 1", "Level - 2", "Level - 3" };
+    static readonly string[] levels = { "Level - 1", "Level - 2", "Level - 3" };
 #pragma warning disable CS0169 // read and written by the mod through Harmony
     private bool restarting;
     private bool gameOver;

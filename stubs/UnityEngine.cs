@@ -31,7 +31,7 @@ namespace UnityEngine
             }
             clone.transform.localPosition = original.transform.localPosition;
             clone.transform.localScale = original.transform.localScale;
-            foreach (Transform child in original.transform.children.ToArray())
+            foreach (Transform child in original.transform.children)
                 Instantiate(child.gameObject, clone.transform, false);
             clone.transform.SetParent(parent, worldPositionStays);
             return clone;
