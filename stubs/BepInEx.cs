@@ -82,10 +82,11 @@ namespace BepInEx.Configuration
         /// <summary>Reads the value that the file holds for the setting, or writes the setting there with its default.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (values.TryGetValue(section + "." + key, out string text))
+            string setting = section + "." + key;
+            if (values.TryGetValue(setting, out string text))
                 return new ConfigEntry<T> { Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) };
             text = Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
-            values[section + "." + key] = text;
+            values[setting] = text;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.AppendAllText(path, $"[{section}]\n## {description}\n# Default value: {text}\n{key} = {text}\n\n");
             return new ConfigEntry<T> { Value = defaultValue };

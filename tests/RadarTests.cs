@@ -205,8 +205,7 @@ public class RadarTests
         CosmeticsRadarPlugin.RadarEnabled.Value = RadarEnabledFromFile;
         level.MapTool.Active = true;
         Host.RunFrames(2, 0.1f);
-        Assert.NotEmpty(CosmeticsRadarPlugin.ledInfos);
-        Assert.All(CosmeticsRadarPlugin.ledInfos, info => Assert.False(info.ledObject.activeSelf));
+        AssertHiddenAndDark();
     }
 
     // The LEDs: slots, ownership, fallback and pairing
