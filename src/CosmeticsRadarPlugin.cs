@@ -184,8 +184,10 @@ namespace CosmeticsRadarMod
                 {
                     var cwo = list[i];
                     // Slots are matched by index to the director's list, and only empty slots are
-                    // filled, so a bound slot is never reassigned here.
-                    if (cwo != null && i < ledInfos.Count && ledInfos[i].cosmeticWorldObject == null)
+                    // filled with a cosmetic no other slot tracks, so a bound slot is never
+                    // reassigned here and no cosmetic is bound twice.
+                    if (cwo != null && i < ledInfos.Count && ledInfos[i].cosmeticWorldObject == null
+                        && !ledInfos.Exists(x => x.cosmeticWorldObject == cwo))
                     {
                         // New object spawned (respawn), bind it
                         ledInfos[i].cosmeticWorldObject = cwo;

@@ -157,6 +157,14 @@ public class RadarTests
             AssertColor(Color.red, Emission(1));
         }
         Assert.True(level.Cosmetics[0] == null);
+
+        // A director that drops the destroyed entry: the next cosmetic in its list is already in its own slot.
+        RoundDirector.instance.cosmeticWorldObjects.RemoveAll(c => c == null);
+        Host.RunFrames(1, 0.13f);
+        level.Cosmetics[1].ExtractRPC();
+        Host.RunFrames(1, 0.13f);
+        AssertColor(Color.red, Emission(0));
+        AssertColor(level.Cosmetics[1].blinkMaterialDefault, Emission(1));
     }
 
     [Fact]
