@@ -1,4 +1,4 @@
-// The host's part, played by the start and the tests: the loader loading the mod, and the game loading a level,
+// The host's part, played by the example and the tests: the loader loading the mod, and the game loading a level,
 // filling it and running its frames.
 using BepInEx;
 using CosmeticsRadarMod;

@@ -1,4 +1,4 @@
-// The start: loads the mod through the loader stand-in, plays a level and the chat, and prints what the mod does.
+// The example: loads the mod through the loader stand-in, plays a level and the chat, and prints what the mod does.
 using System;
 using CosmeticsRadarMod;
 using UnityEngine;

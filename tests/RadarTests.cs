@@ -1,4 +1,4 @@
-// The mod's jobs, then the rules they rest on, through the start's host part: the mod is loaded once, as the loader
+// What the mod does, then the rules it rests on, through the example's host part: the mod is loaded once, as the loader
 // does, and each test begins from a freshly loaded level.
 using System;
 using System.IO;
@@ -62,7 +62,7 @@ public class RadarTests
         Assert.All(CosmeticsRadarPlugin.ledInfos, info => Assert.True(Dark(info.ledMaterial.GetColor("_EmissionColor"))));
     }
 
-    // The jobs
+    // What the mod does
 
     [Fact]
     public void Load_BindsTheSettingsAppliesThePatchesAndLogs()
